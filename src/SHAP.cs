@@ -209,7 +209,7 @@ namespace Betula
 
                 double current = refG;
                 var sortedVars = new List<Tuple<string, double>>();
-                for (int i = 0; i < m; i++) { lines.Add($"{LABELS[i]} = {phi[i]:+0.0000} pp"); sortedVars.Add(Tuple.Create(LABELS[i], phi[i])); }
+                for (int i = 0; i < m; i++) { lines.Add($"{LABELS[i]} = {phi[i]:+0.0000;-0.0000} pp"); sortedVars.Add(Tuple.Create(LABELS[i], phi[i])); }
                 // Bars are ordered by absolute contribution, largest first. The running total
                 // still ends at locG because the order does not change the sum.
                 sortedVars = sortedVars.OrderByDescending(a => Math.Abs(a.Item2)).ToList();
@@ -310,7 +310,7 @@ namespace Betula
                     }
 
                     // Text
-                    string deltaStr = (row.Item6 == "reference" || row.Item6 == "local") ? $"{row.Item4:0.000}%" : $"{row.Item4:+0.000} pp";
+                    string deltaStr = (row.Item6 == "reference" || row.Item6 == "local") ? $"{row.Item4:0.000}%" : $"{row.Item4:+0.000;-0.000} pp";
                     
                     resText.Add(row.Item1);
                     resPlanes.Add(new Plane(basePlane.PointAt(0.0, yB - textSize / 2), basePlane.XAxis, basePlane.YAxis));
