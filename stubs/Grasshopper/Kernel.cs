@@ -29,18 +29,12 @@ namespace Grasshopper.Kernel
         public virtual string AssemblyVersion => GetType().Assembly.GetName().Version.ToString();
     }
 
-    /// <summary>One input or output: what it is, and the items it holds.</summary>
+    /// <summary>One input or output: its name, its default, and the items it holds.</summary>
     public class GH_Param
     {
-        internal GH_Param(string name, string nickname, string description, GH_ParamAccess access, object defaultValue)
-        {
-            Name = name; NickName = nickname; Description = description; Access = access; Default = defaultValue;
-        }
+        internal GH_Param(string name, object defaultValue) { Name = name; Default = defaultValue; }
 
         public string Name { get; }
-        public string NickName { get; }
-        public string Description { get; }
-        public GH_ParamAccess Access { get; }
         public object Default { get; }
         public bool Optional { get; set; }
         public List<object> Items { get; } = new List<object>();
@@ -55,21 +49,20 @@ namespace Grasshopper.Kernel
         public GH_Param this[int index] => parameters[index];
         public int ParamCount => parameters.Count;
 
-        private void Add(string name, string nickname, string description, GH_ParamAccess access, object defaultValue) =>
-            parameters.Add(new GH_Param(name, nickname, description, access, defaultValue));
+        private void Add(string name, object defaultValue) => parameters.Add(new GH_Param(name, defaultValue));
 
-        public void AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, nickname, description, access, defaultValue);
-        public void AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, nickname, description, access, defaultValue);
-        public void AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, nickname, description, access, defaultValue);
-        public void AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, nickname, description, access, defaultValue);
-        public void AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, nickname, description, access, defaultValue);
-        public void AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-        public void AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-        public void AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-        public void AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-        public void AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-        public void AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
-        public void AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, nickname, description, access, null);
+        public void AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
+        public void AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
+        public void AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
+        public void AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
+        public void AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
+        public void AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+        public void AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+        public void AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+        public void AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+        public void AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+        public void AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
+        public void AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
     }
 
     public class GH_InputParamManager : GH_ParamManager
@@ -249,7 +242,7 @@ namespace Grasshopper.Kernel.Types
     {
         public GH_ObjectWrapper(object value) { Value = value; }
 
-        public object Value { get; set; }
+        public object Value { get; }
 
         public object ScriptVariable() => Value;
     }

@@ -86,8 +86,6 @@ namespace Rhino.Geometry
             Vector3d d = p - Origin;
             return new Vector3d(Vector3d.Dot(d, XAxis), Vector3d.Dot(d, YAxis), Vector3d.Dot(d, ZAxis));
         }
-
-        public override string ToString() => $"origin {Origin} normal {ZAxis}";
     }
 
     public struct BoundingBox
