@@ -31,8 +31,6 @@ namespace Rhino.Geometry
         public static Vector3d operator *(Vector3d v, double f) => new Vector3d(v.X * f, v.Y * f, v.Z * f);
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-
-        public override string ToString() => $"{X:0.###},{Y:0.###},{Z:0.###}";
     }
 
     public struct Point3d
