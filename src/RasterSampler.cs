@@ -55,6 +55,7 @@ namespace Betula
             
             int ncols = 0, nrows = 0;
             double noData = -9999, xllcorner = 0, yllcorner = 0, dx = 0, dy = 0;
+            double xllcenter = double.NaN, yllcenter = double.NaN;
             int dataStartLine = 0;
 
             // Parse header
@@ -70,6 +71,8 @@ namespace Betula
                 else if (line.StartsWith("nodata_value")) noData = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
                 else if (line.StartsWith("xllcorner")) xllcorner = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
                 else if (line.StartsWith("yllcorner")) yllcorner = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
+                else if (line.StartsWith("xllcenter")) xllcenter = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
+                else if (line.StartsWith("yllcenter")) yllcenter = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
                 else if (line.StartsWith("dx")) dx = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
                 else if (line.StartsWith("dy")) dy = double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture);
                 else if (line.StartsWith("cellsize")) 
@@ -82,6 +85,7 @@ namespace Betula
                 // a blank first line is skipped and never becomes it.
                 if (!line.StartsWith("ncols") && !line.StartsWith("nrows") && 
                     !line.StartsWith("xllcorner") && !line.StartsWith("yllcorner") && 
+                    !line.StartsWith("xllcenter") && !line.StartsWith("yllcenter") &&
                     !line.StartsWith("dx") && !line.StartsWith("dy") && !line.StartsWith("cellsize") &&
                     !line.StartsWith("nodata_value"))
                 {
@@ -89,6 +93,10 @@ namespace Betula
                     break;
                 }
             }
+
+            // An origin given at the centre of the lower-left cell lies half a cell inside its corner.
+            if (!double.IsNaN(xllcenter)) xllcorner = xllcenter - dx / 2;
+            if (!double.IsNaN(yllcenter)) yllcorner = yllcenter - dy / 2;
 
             // Rows are stored top to bottom as written in the file, so row 0 is the northernmost
             // row; a short file or short row throws here.

@@ -117,7 +117,10 @@ namespace Betula
                     if (string.IsNullOrWhiteSpace(modelPath) || !File.Exists(modelPath)) throw new FileNotFoundException("ONNX model not found.");
                     var opts = new SessionOptions();
                     opts.IntraOpNumThreads = 2;
-                    _session = new InferenceSession(modelPath, opts);
+                    var session = new InferenceSession(modelPath, opts);
+                    // The session for the previous path is released once its replacement loads.
+                    _session?.Dispose();
+                    _session = session;
                     _loadedModelPath = modelPath;
                 }
 

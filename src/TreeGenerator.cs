@@ -211,11 +211,11 @@ namespace Betula
 
                 // Min Distance Checks
                 bool distOK = true;
-                // Existing trees are compared in 3D, while new points lie at z 0, so an existing
-                // tree lifted off the plane counts as farther away than its plan position.
+                // Existing trees are compared in plan, since new points lie at z 0 and an existing
+                // tree may stand above or below the plane.
                 foreach (var existing in currentTrees)
                 {
-                    if (pt.DistanceTo(existing) < minDist)
+                    if (pt.DistanceTo(new Point3d(existing.X, existing.Y, 0)) < minDist)
                     {
                         distOK = false;
                         break;

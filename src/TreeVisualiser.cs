@@ -255,7 +255,7 @@ namespace Betula
                 // Species IDs index straight into the template list, so template N is used for
                 // species N; a missing, null or unconvertible template falls through to the
                 // procedural crown.
-                if (templates != null && speciesId < templates.Count && templates[speciesId] != null)
+                if (templates != null && speciesId >= 0 && speciesId < templates.Count && templates[speciesId] != null)
                 {
                     GeometryBase template = templates[speciesId];
                     Mesh templateMesh = ExtractAndJoinMesh(template, Transform.Identity, doc);

@@ -45,10 +45,14 @@ namespace Betula.Tests
         [Fact]
         public void Samples_an_asc_raster_with_null_for_nodata_and_outside_points()
         {
-            string path = Asc("NCOLS 3\nNROWS 2\nXLLCORNER 100\nYLLCORNER 200\nCELLSIZE 10\nNODATA_VALUE -9999\n1.5 2.5 -9999\n4 5 6\n");
-            var values = Solve<RasterSampler>(("Sensors", new[] { P(105, 215), P(125, 205), P(125, 215), P(135, 205) }), ("RasterData", path))
-                .Out<object>("Values");
-            Assert.Equal(new object[] { 1.5, 6.0, null, null }, values);
+            // The origin may be given as the lower-left corner or as the centre of the lower-left cell.
+            foreach (string origin in new[] { "XLLCORNER 100\nYLLCORNER 200", "XLLCENTER 105\nYLLCENTER 205" })
+            {
+                string path = Asc($"NCOLS 3\nNROWS 2\n{origin}\nCELLSIZE 10\nNODATA_VALUE -9999\n1.5 2.5 -9999\n4 5 6\n");
+                var values = Solve<RasterSampler>(("Sensors", new[] { P(105, 215), P(125, 205), P(125, 215), P(135, 205) }), ("RasterData", path))
+                    .Out<object>("Values");
+                Assert.Equal(new object[] { 1.5, 6.0, null, null }, values);
+            }
         }
 
         [Fact]

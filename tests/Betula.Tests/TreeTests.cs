@@ -35,6 +35,10 @@ namespace Betula.Tests
             Assert.All(generator.Out<double>("PlantedHeights"), h => Assert.InRange(h, 8.5, 11.5));
             Assert.Equal(new[] { 3 }.Concat(Enumerable.Repeat(7, 11)), generator.Out<int>("PlantedSpecies"));
             Assert.True(generator.Says(GH_RuntimeMessageLevel.Remark, "Successfully Planted: 12"));
+
+            // Spacing is kept in plan: an existing tree on higher ground still takes the whole area.
+            var belowHill = Solve<TreeGenerator>(("RunIt", true), ("DesignArea", Square(0, 10)), ("MinDistance", 8.0), ("CurrentTrees", P(5, 5, 10)));
+            Assert.Empty(belowHill.Output("PlantedPoints").Items);
         }
 
         [Fact]
