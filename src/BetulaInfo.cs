@@ -15,5 +15,7 @@ namespace Betula
         /// </summary>
         public override Guid Id => new Guid("9a388d4c-c216-4d7b-b38e-4d65e5d51e88");
         public override string AuthorName => "Jane Doe, John Roe";
-        public override string AuthorContact => "jane.doe@university.example, john.roe@university.example";        public override string AssemblyVersion => GetType().Assembly.GetName().Version.ToString();    }
+        public override string AuthorContact => "jane.doe@university.example, john.roe@university.example";
+        public override string AssemblyVersion => GetType().Assembly.GetName().Version.ToString();
+    }
 }
