@@ -130,15 +130,15 @@ namespace Betula
                 double h = GetItem(heights, i, 0.0);
                 double customCrownD = GetItem(customCrownDiameters, i, 0.0);
                 double customTrunkD = GetItem(customTrunkDiameters, i, 0.0);
-                int su = GetItem(speciesIds, i, 0);
+                int speciesId = GetItem(speciesIds, i, 0);
 
-                double autoTrunkHeight = GetAutoTrunkHeight(su);
+                double autoTrunkHeight = GetAutoTrunkHeight(speciesId);
                 double currentTrunkHeight = GetItem(customTrunkHeights, i, autoTrunkHeight);
                 // A zero or negative custom trunk height falls back to the species default rather
                 // than producing a flat trunk.
                 if (currentTrunkHeight <= 0) currentTrunkHeight = autoTrunkHeight;
 
-                Mesh[] treeGeo = CreateTreeGeometry(pt, h, customCrownD, customTrunkD, su,
+                Mesh[] treeGeo = CreateTreeGeometry(pt, h, customCrownD, customTrunkD, speciesId,
                     treeType, terrain, tol, currentTrunkHeight, templates, doc, rnd);
 
                 if (treeGeo != null)
@@ -156,7 +156,7 @@ namespace Betula
                         crownMeshes.Add(treeGeo[1]); 
                         // Species 1 and 6 are the ones CreateTreeGeometry builds as cones, so they
                         // get the conifer colour here too.
-                        if (su == 1 || su == 6) crownColors.Add(coniferColor);
+                        if (speciesId == 1 || speciesId == 6) crownColors.Add(coniferColor);
                         else crownColors.Add(broadleafColor);
                     }
                 }
