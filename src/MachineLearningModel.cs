@@ -230,8 +230,7 @@ namespace Betula
                 {
                     usedFallback = true;
                     CarbonEstimator estimator = carbonEstimators.ContainsKey(speciesCode) ? carbonEstimators[speciesCode] : carbonEstimators[0];
-                    double xClipped = heightM;
-                    actualInitialCarbonKg = estimator.Smearing * Math.Exp(estimator.Intercept + estimator.Slope * Math.Log(xClipped));
+                    actualInitialCarbonKg = estimator.Smearing * Math.Exp(estimator.Intercept + estimator.Slope * Math.Log(heightM));
                     // Heights outside this species' 1st–99th percentile band mark the estimated
                     // carbon as out of domain.
                     carbonDomainInRange = heightM >= estimator.HeightP01 && heightM <= estimator.HeightP99;

@@ -243,7 +243,7 @@ namespace Betula
         }
 
         private Mesh[] CreateTreeGeometry(Point3d basePt, double height, double crownDiam, double trunkDiam,
-            int speciesId, int treeType, Brep terrain, double tol, double trunkHeightInput, List<GeometryBase> templates,
+            int speciesId, int treeType, Brep terrain, double tol, double trunkHeight, List<GeometryBase> templates,
             RhinoDoc doc, Random rnd)
         {
             // A missing or non-positive height becomes 1 so every size derived from it stays
@@ -311,7 +311,6 @@ namespace Betula
                 if (pts != null && pts.Length > 0) basePt = pts[0];
             }
 
-            double trunkHeight = trunkHeightInput;
             // The crown fills whatever the trunk leaves; if the trunk is as tall as the tree or
             // taller, the crown keeps a minimum height of 0.1 above it.
             double crownHeight = height - trunkHeight;
