@@ -158,7 +158,7 @@ namespace Betula
 
                 foreach (int actualSpCode in speciesToAve)
                 {
-                    double weight = sCode == 0 ? (double)SPECIES_COUNTS[actualSpCode] / totalWeight : 1.0;
+                    double weight = sCode == 0 ? SPECIES_COUNTS[actualSpCode] / totalWeight : 1.0;
                     string actualSpLabel = "Species_" + SPECIES_MAP[actualSpCode];
 
                     var fTensor = new DenseTensor<float>(new[] { numCombos, 23 });
