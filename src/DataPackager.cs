@@ -36,7 +36,7 @@ namespace Betula
             pManager.AddNumberParameter("InitialCarbonKg", "InitialCarbonKg", "Initial carbon in kg", GH_ParamAccess.list);
             
             // Set all parameters to optional to allow fallback defaults
-            for (int i = 0; i < 14; i++)
+            for (int i = 0; i < pManager.ParamCount; i++)
             {
                 pManager[i].Optional = true;
             }

@@ -30,7 +30,7 @@ namespace Betula
             pManager.AddNumberParameter("TrunkHeights", "TrunkHeights", "Custom trunk heights", GH_ParamAccess.list);
 
             // Set trailing optional parameters
-            for (int i = 5; i < 10; i++)
+            for (int i = 5; i < pManager.ParamCount; i++)
             {
                 pManager[i].Optional = true;
             }
