@@ -54,7 +54,7 @@ namespace Grasshopper.Kernel
         public void AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
         public void AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
         public void AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
-        public void AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
+        public void AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
         public void AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, object defaultValue = null) => Add(name, defaultValue);
         public void AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);
         public void AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add(name, null);

@@ -35,7 +35,7 @@ namespace Betula.Tests
 
     public class RasterSamplerTests
     {
-        private static string Asc(string text)
+        internal static string Asc(string text)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".asc");
             File.WriteAllText(path, text);

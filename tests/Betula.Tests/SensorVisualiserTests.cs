@@ -18,8 +18,7 @@ namespace Betula.Tests
         [Fact]
         public void Draws_sampled_sensors_from_the_low_to_the_high_colour_leaving_nulls_out()
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ramp.asc");
-            System.IO.File.WriteAllText(path, "NCOLS 4\nNROWS 1\nXLLCORNER 0\nYLLCORNER 0\nCELLSIZE 1\nNODATA_VALUE -9999\n10 -9999 20 30\n");
+            string path = RasterSamplerTests.Asc("NCOLS 4\nNROWS 1\nXLLCORNER 0\nYLLCORNER 0\nCELLSIZE 1\nNODATA_VALUE -9999\n10 -9999 20 30\n");
             var sensors = new[] { P(0.5, 0.5), P(1.5, 0.5), P(2.5, 0.5), P(3.5, 0.5, 2) };
             var values = Solve<RasterSampler>(("Sensors", sensors), ("RasterData", path)).Output("Values").Items;
             var visualiser = Solve<SensorVisualiser>(("Sensors", sensors), ("Values", values));
